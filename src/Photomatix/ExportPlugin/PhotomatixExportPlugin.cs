@@ -25,7 +25,7 @@ namespace Photomatix.ExportPlugin
 
 		BitmapImage getImage(string argPath)
 		{
-			Stream imageStreamSource = File.Open(argPath, FileMode.Open);
+			Stream imageStreamSource = File.OpenRead(argPath);
 			BitmapImage bitmap = new BitmapImage();
 			bitmap.BeginInit();
 			bitmap.StreamSource = imageStreamSource;
