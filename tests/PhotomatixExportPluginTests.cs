@@ -49,6 +49,7 @@ public class PhotomatixExportPluginTests
 	[Fact]
 	public void LoadMakesTheActionWithItsIcon()
 	{
+		Environment.CurrentDirectory = photos;
 		PluginAction action = new Plugin().GetEditingActions(new Dictionary<string, int> { { ".jpg", 2 } }).Single();
 		Assert.Equal("Merge to HDR with Photomatix Pro", action.Name);
 		Assert.NotNull(action.Image);
@@ -116,6 +117,7 @@ public class PhotomatixExportPluginTests
 		string[] result = Run(new Plugin(), files, "file-name=file-name-combined", "file-name-suffix=_hdr", "output-format=output-format-tiff16");
 		Assert.Equal(new[] { Path.Combine(photos, "IMG_0101_2_hdr.tif") }, result);
 		Assert.Equal("IMG_0101.jpg", File.ReadAllText(result[0]));
+		Assert.Equal(new[] { Path.Combine(photos, "DSC_1.tif") }, Run(new Plugin(), Photos("DSC_1.JPG", "DSC_2.TIFF"), "output-format=output-format-tiff8"));
 	}
 
 	[Fact]

@@ -44,7 +44,7 @@ namespace Photomatix.ExportPlugin
 		public PhotomatixExportPlugin()
 		{
 			PluginRegistry.Initialize(this.GetType().Assembly);
-			pluginIcon = getImage(System.Environment.CurrentDirectory+"/icon.png");
+			pluginIcon = getImage(Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), "icon.png"));
 			openInPhotomatixPro = new PluginAction("Merge to HDR with Photomatix Pro", "openInPMPId") { Image = pluginIcon };
 		}
 
@@ -351,8 +351,8 @@ namespace Photomatix.ExportPlugin
 
 		public PluginActionImageResult StartEditingTask(FileHandlingPluginTask argPluginTask, ReportProgress argProgress)
 		{
-			string inputExt = Path.GetExtension(argPluginTask.Files.First());
-			if ((inputExt != ".jpg") && (inputExt != ".tif") &&
+			string inputExt = Path.GetExtension(argPluginTask.Files.First()).ToLowerInvariant();
+			if ((inputExt != ".jpg") && (inputExt != ".jpeg") && (inputExt != ".tif") && (inputExt != ".tiff") &&
 				(inputExt != ".dng") && (inputExt != ".psd"))
 				throw new PluginException(String.Format("Photomatix Pro doesn't support files with {0} extension", inputExt));
 
