@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Plugin = Photomatix.ExportPlugin.PhotomatixExportPlugin;
 
@@ -43,7 +44,15 @@ public class PhotomatixExportPluginTests
 		task.Environment[PluginTaskEnvironmentKey.OutputDirectory] = Path.GetDirectoryName(argFiles[0]);
 		foreach (string setting in argSettings)
 			task.Settings[setting.Split('=')[0]] = setting.Split('=')[1];
-		return argPlugin.StartEditingTask(task, null).Files;
+		string[] result = argPlugin.StartEditingTask(task, null).Files;
+		WaitForPhotomatixToEnd();
+		return result;
+	}
+
+	// A new Photomatix Pro could attach to the pipe of one still closing: under Mono the pipe is a socket file, removed when it closes
+	private static void WaitForPhotomatixToEnd()
+	{
+		Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_PhotomatixAutomation")), 30000));
 	}
 
 	[Fact]
@@ -146,6 +155,7 @@ public class PhotomatixExportPluginTests
 		// The plug-in drops its client after the error: once collected, the pipe closes and the stand-in ends
 		GC.Collect();
 		GC.WaitForPendingFinalizers();
+		WaitForPhotomatixToEnd();
 	}
 
 	[Fact]
