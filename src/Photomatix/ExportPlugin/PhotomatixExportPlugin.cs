@@ -120,15 +120,13 @@ namespace Photomatix.ExportPlugin
 				else if (outputFormatOption == "output-format-tiff16")
 					PluginRegistry.OutputFileFormat = 2;
 			}
-			bool reimport = true;
-			PluginRegistry.ReimportToC1 = reimport;
+			PluginRegistry.ReimportToC1 = true;
 			return new ValidationResult();
 		}
 
 		public IDictionary<string, object> GetProcessingSettingsForAction(PluginAction argAction)
 		{
-			IDictionary<string, object> dictionary;
-			dictionary = new Dictionary<string, object>
+			return new Dictionary<string, object>
 				{
 					{
 						"COSupportedFileFormats",
@@ -151,8 +149,6 @@ namespace Photomatix.ExportPlugin
 						ProcessSettings.COProcessScaleMethod.Resample
 					}
 				};
-
-			return dictionary;
 		}
 
 		public ProcessingSettingsVisibility GetProcessingSettingsVisibilityForAction(PluginAction argAction)
@@ -288,10 +284,8 @@ namespace Photomatix.ExportPlugin
 
 		private string GetPhotomatixClientPath()
 		{
-			string appPath = null;
-			string appFolder = null;
-			appFolder = PluginRegistry.PhotomatixProPath;
-			appPath = Path.Combine(appFolder, AppExeNamePMP);
+			string appFolder = PluginRegistry.PhotomatixProPath;
+			string appPath = Path.Combine(appFolder, AppExeNamePMP);
 			if (String.IsNullOrEmpty(appFolder) || (!IsValidVersionPMP(appPath)))
 			{
 				appFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
@@ -394,9 +388,8 @@ namespace Photomatix.ExportPlugin
 
 				photomatixProInstance.DoToneMapCmd(filesToDelete, true);
 
-				string eventForSave = "ToneMapping";
 				if (handleTonemap)
-					photomatixProInstance.DoWaitEventCmd(eventForSave, "Save", true);
+					photomatixProInstance.DoWaitEventCmd("ToneMapping", "Save", true);
 			}
 			catch (HandleException ex)
 			{
@@ -414,9 +407,8 @@ namespace Photomatix.ExportPlugin
 
 			if (handleTonemap && !cancel)
             {
-				string[] importedFiles = new string[] { outputFileName };
 				photomatixProInstance.Dispose();
-				return new PluginActionImageResult(importedFiles);
+				return new PluginActionImageResult(new string[] { outputFileName });
 			}
 
 			try
