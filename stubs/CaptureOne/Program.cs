@@ -49,7 +49,7 @@ namespace CaptureOne
 				File.Copy(image, variants.Last());
 			}
 
-			foreach (FileHandlingPluginTask task in ((IFileHandlingPlugin)plugin).GetTasks(action, variants))
+			foreach (FileHandlingPluginTask task in plugin.GetTasks(action, variants))
 			{
 				task.Environment[PluginTaskEnvironmentKey.OutputDirectory] = Path.GetDirectoryName(images[0]);
 				foreach (KeyValuePair<string, object> setting in values)

@@ -272,10 +272,10 @@ namespace Photomatix.ExportPlugin
 		private bool IsValidVersionPMP(string pmpPath)
 		{
 			bool isValid = false;
-			if (File.Exists(pmpPath) && Path.GetFileName(pmpPath).ToLower().Equals(PhotomatixExportPlugin.AppExeNamePMP.ToLower()))
+			if (File.Exists(pmpPath) && Path.GetFileName(pmpPath).ToLower().Equals(AppExeNamePMP.ToLower()))
 			{
 				var version = new Version(FileVersionInfo.GetVersionInfo(pmpPath).ProductVersion);
-				var minVersion = new Version(PhotomatixExportPlugin.MinRequestedVersionPMP);
+				var minVersion = new Version(MinRequestedVersionPMP);
 
 				isValid = (version.CompareTo(minVersion) >= 0);
 			}
@@ -315,7 +315,7 @@ namespace Photomatix.ExportPlugin
 								fileDialog.FilterIndex = 0;
 								fileDialog.RestoreDirectory = false;
 								fileDialog.Title = "Browse to Photomatix Pro (file PhotomatixPro.exe)";
-								if (fileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+								if (fileDialog.ShowDialog() == DialogResult.OK)
 								{
 									appPath = fileDialog.FileName;
 								}
